@@ -55,7 +55,7 @@ namespace MaterialEyedropper
             if (result.MaterialColor != null && result.MaterialColor.IsValid)
             {
                 ColorPanel.Visibility = Visibility.Visible;
-                var c = Color.FromRgb(
+                var c = System.Windows.Media.Color.FromRgb(
                     result.MaterialColor.Red,
                     result.MaterialColor.Green,
                     result.MaterialColor.Blue);
