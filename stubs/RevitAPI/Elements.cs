@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
     public class Element
     {
         public ElementId Id { get; internal set; }
-        public Document Document { get; internal set; }
+        internal Document Document { get; set; }
         public string Name { get; set; }
         public Category Category { get; set; }
         public ParameterSet Parameters { get; }
