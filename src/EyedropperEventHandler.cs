@@ -22,7 +22,8 @@ namespace MaterialEyedropper
         public EyedropperAction RequestedAction { get; set; }
         public MaterialPickResult CurrentResult { get; set; }
         /// <summary>
-        /// While true, each paint re-raises the event. The handler clears it only on Escape.
+        /// While true, each paint re-raises the event. The handler clears it on Escape or when a
+        /// paint fails.
         /// </summary>
         public bool PaintModeActive { get; set; }
 
@@ -126,8 +127,8 @@ namespace MaterialEyedropper
                 {
                     // RequestedAction is never reset, so raising the event again runs PaintFace
                     // once more and shows a fresh face prompt. The loop stops only when Escape
-                    // throws OperationCanceledException below, or when the window changes
-                    // RequestedAction or PaintModeActive before the event runs.
+                    // throws OperationCanceledException below, when a paint fails, or when the
+                    // window changes RequestedAction or PaintModeActive before the event runs.
                     App.ExternalEvent.Raise();
                 }
             }
@@ -136,6 +137,13 @@ namespace MaterialEyedropper
                 // User pressed Escape - notify window to exit paint mode
                 PaintModeActive = false;
                 OnPaintModeEnded?.Invoke();
+            }
+            catch (Exception)
+            {
+                // A failed paint also ends paint mode; Execute reports the error.
+                PaintModeActive = false;
+                OnPaintModeEnded?.Invoke();
+                throw;
             }
         }
 

@@ -220,15 +220,16 @@ namespace MaterialEyedropper
 
             App.Handler.RequestedAction = EyedropperAction.GetQuantities;
             App.Handler.CurrentResult = _currentResult;
-            // As with Replace, the quantities window takes the material name from the result
-            // current when the callback runs.
+            // The name is taken now, so a pick made while quantities are calculated does not
+            // relabel them.
+            string materialName = _currentResult.MaterialName;
             App.Handler.OnQuantitiesCompleted = quantities =>
             {
                 this.Dispatcher.Invoke(() =>
                 {
                     // Show quantities in a separate window
                     var qtyWin = new MaterialQuantitiesWindow(
-                        _currentResult.MaterialName, quantities);
+                        materialName, quantities);
                     qtyWin.Owner = this;
                     qtyWin.ShowDialog();
                 });

@@ -177,20 +177,22 @@ namespace MaterialEyedropper
                 {
                     var csvContent = new StringBuilder();
                     csvContent.AppendLine("Material,Category,Source,Element Count,Area (SF),Area (SM),Phase");
+                    // Text fields are quoted, with any quote inside them doubled.
+                    string Quote(string field) => "\"" + field?.Replace("\"", "\"\"") + "\"";
 
                     // This exports the current phase filter in list order; the column sort only
                     // affects the view.
                     foreach (var item in _filteredQuantities)
                     {
                         double areaSM = item.AreaRawSF * 0.092903;
-                        // F2 has no thousands separator, so a value like 1234.5 stays in one
-                        // column as 1234.50.
-                        csvContent.AppendLine($"\"{_materialName}\",\"{item.Category}\",\"{item.Source}\",{item.Count},{item.AreaRawSF:F2},{areaSM:F2},\"{item.PhaseName}\"");
+                        // F2 in the invariant culture has no thousands separator and a point for
+                        // decimals, so a value like 1234.5 stays in one column as 1234.50.
+                        csvContent.AppendLine(FormattableString.Invariant($"{Quote(_materialName)},{Quote(item.Category)},{Quote(item.Source)},{item.Count},{item.AreaRawSF:F2},{areaSM:F2},{Quote(item.PhaseName)}"));
                     }
 
                     // Add totals row
                     double totalSF = _filteredQuantities.Sum(q => q.AreaRawSF);
-                    csvContent.AppendLine($"\"{_materialName}\",\"TOTAL\",\"\",{_filteredQuantities.Sum(q => q.Count)},{totalSF:F2},{totalSF * 0.092903:F2},\"\"");
+                    csvContent.AppendLine(FormattableString.Invariant($"{Quote(_materialName)},\"TOTAL\",\"\",{_filteredQuantities.Sum(q => q.Count)},{totalSF:F2},{totalSF * 0.092903:F2},\"\""));
 
                     System.IO.File.WriteAllText(dialog.FileName, csvContent.ToString());
                     StatusText.Text = $"Exported to {dialog.FileName}";
