@@ -105,8 +105,7 @@ namespace MaterialEyedropper
                     $"Select a face to paint with {CurrentResult.MaterialName}");
 
                 var element = uidoc.Document.GetElement(reference.ElementId);
-                var geoObj = element.GetGeometryObjectFromReference(reference);
-                var face = geoObj as Face;
+                var face = element.GetGeometryObjectFromReference(reference) as Face;
 
                 // If the picked reference does not resolve to a Face, nothing is painted, but the
                 // pick loop still continues.
