@@ -114,8 +114,7 @@ namespace MaterialEyedropper
 
                 // If matId resolves to something other than a Material, no parameter qualifies and
                 // MaterialParameterName stays null.
-                var elemCheck = doc.GetElement(param.AsElementId());
-                if (elemCheck as Autodesk.Revit.DB.Material == null) continue;
+                if (!(doc.GetElement(param.AsElementId()) is Autodesk.Revit.DB.Material)) continue;
 
                 result.MaterialParameterName = param.Definition.Name;
                 result.IsTypeParameter = false;
@@ -134,8 +133,7 @@ namespace MaterialEyedropper
                     if (param.StorageType != StorageType.ElementId) continue;
                     if (param.AsElementId() != materialId) continue;
 
-                    var elemCheck = doc.GetElement(param.AsElementId());
-                    if (elemCheck as Autodesk.Revit.DB.Material == null) continue;
+                    if (!(doc.GetElement(param.AsElementId()) is Autodesk.Revit.DB.Material)) continue;
 
                     result.MaterialParameterName = param.Definition.Name;
                     result.IsTypeParameter = true;
